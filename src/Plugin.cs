@@ -16,6 +16,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using REPOLib;
+using REPOLib.Modules;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -24,7 +25,7 @@ namespace WELVOTO.HachimiMusic.REPO
 {
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     [BepInDependency("REPOLib", BepInDependency.DependencyFlags.HardDependency)]
-    public sealed class Plugin : BaseUnityPlugin
+    public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
         /// Also used as the Harmony instance id in Awake, so the patches from PatchAll are grouped
@@ -87,15 +88,18 @@ namespace WELVOTO.HachimiMusic.REPO
             ShopMaxAmount = Config.Bind("Shop", "MaxAmount", 3, "Maximum total Hachimi Boomboxes.");
             ShopMaxAmountInShop = Config.Bind("Shop", "MaxAmountInShop", 1, "Maximum Hachimi Boomboxes in the shop at once.");
 
+            GrantOneInSave = Config.Bind("Testing", "GrantOneInSave", false, "If true, grants 1 Hachimi Boombox into your loaded save's truck once, then sets itself to false.");
+            KeySpawnTest = Config.Bind("Testing", "SpawnTestKey", KeyCode.F9, "Host-only key to spawn a Hachimi Boombox in front of you for testing.");
+
             // Info.Location is the plugin assembly's path, so the music folder and tracks.json are
             // searched relative to the folder the DLL sits in.
             string pluginDir = Path.GetDirectoryName(Info.Location);
             TrackLibrary.Initialize(this, pluginDir);
 
             var harmony = new Harmony(PluginGuid);
-            // Each PatchAll call applies only the patch methods inside the named nested class.
-            harmony.PatchAll(typeof(Patches));
-            harmony.PatchAll(typeof(SecretShopPatch));
+            // Each class processor applies only the patch methods inside the named nested class.
+            harmony.CreateClassProcessor(typeof(Patches)).Patch();
+            harmony.CreateClassProcessor(typeof(SecretShopPatch)).Patch();
             Log.LogInfo($"{PluginName} v{PluginVersion} loaded.");
         }
 
@@ -124,6 +128,17 @@ namespace WELVOTO.HachimiMusic.REPO
             else if (Input.GetKeyDown(KeyNextTrack.Value)) FindTargetBoombox()?.RequestNextTrack(1);
             else if (Input.GetKeyDown(KeyVolumeDown.Value)) FindTargetBoombox()?.RequestAdjustVolume(-0.1f);
             else if (Input.GetKeyDown(KeyVolumeUp.Value)) FindTargetBoombox()?.RequestAdjustVolume(0.1f);
+            else if (Input.GetKeyDown(KeySpawnTest.Value) && SemiFunc.IsMasterClientOrSingleplayer())
+            {
+                var item = BoomboxPrefabBuilder.RegisteredItem;
+                var cam = Camera.main;
+                if (item != null && cam != null)
+                {
+                    Vector3 spawnPos = cam.transform.position + cam.transform.forward * 1.2f;
+                    Items.SpawnItem(item, spawnPos, Quaternion.identity);
+                    ShowToast("已在前方生成一个 Hachimi Boombox");
+                }
+            }
         }
 
         /// <summary>
@@ -170,7 +185,7 @@ namespace WELVOTO.HachimiMusic.REPO
             return null;
         }
 
-        private static class Patches
+        private static partial class Patches
         {
             /// <summary>
             /// Prefix on the game's grab torque target: when exactly one player holds a boombox, it
