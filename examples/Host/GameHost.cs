@@ -119,7 +119,8 @@ public sealed class GameHost
 
     /// <summary>
     /// Runs one command; false on quit. Every command but wait, hud, state and quit is followed by
-    /// one frame (a key's own frame comes before it), so what the command set off shows.
+    /// two frames (a key's own frame comes before them): the plug-in's HUD is drawn before the
+    /// items update, so what the command set off shows on the HUD a frame later.
     /// </summary>
     public bool Run(string line)
     {
@@ -169,7 +170,7 @@ public sealed class GameHost
             output.WriteLine($"bad command '{line}': {e}");
             return true;
         }
-        Frames(1);
+        Frames(2);
         return true;
     }
 
