@@ -81,9 +81,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        /// <summary>The plug-ins started, by GUID.</summary>
-        public static readonly Dictionary<string, BaseUnityPlugin> Plugins = new Dictionary<string, BaseUnityPlugin>();
-
         /// <summary>
         /// Loads every .dll under &lt;folder&gt;/plugins and adds each [BepInPlugin] class to one
         /// persistent object, so Awake runs now and Update and OnGUI every frame.
@@ -103,7 +100,7 @@ namespace BepInEx.Bootstrap
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
                     if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
                     log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                    Plugins[metadata.GUID] = (BaseUnityPlugin)manager.AddComponent(type);
+                    manager.AddComponent(type);
                 }
             }
         }

@@ -138,8 +138,6 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, typeof(Transform), true) { }
 
         public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), true)
@@ -183,7 +181,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
         public bool TryGetComponent<T>(out T component)
@@ -271,7 +268,6 @@ namespace UnityEngine
         public new string name { get => owner.name; set => owner.name = value; }
 
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
@@ -445,15 +441,12 @@ namespace UnityEngine
     {
         private static readonly System.Random Rng = new System.Random();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : Rng.Next(minInclusive, maxExclusive);
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)Rng.NextDouble() * (maxInclusive - minInclusive);
     }
 
     public static class Mathf
     {
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
-        public static float Abs(float f) => Math.Abs(f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
@@ -469,7 +462,6 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
@@ -669,10 +661,6 @@ namespace UnityEngine
             foreach (Transform child in other.children.ToArray()) child.AttachTo(this);
         }
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public Transform Find(string path)
         {
             Transform current = this;
@@ -850,7 +838,6 @@ namespace UnityEngine
 
         public bool HasProperty(string property) => shader != null && shader.Properties.Contains(property);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public Color GetColor(string property) => values.TryGetValue(property, out object v) && v is Color c ? c : new Color(0f, 0f, 0f, 0f);
         public void SetColor(string property, Color value) => values[property] = value;
         public void SetTexture(string property, Texture2D value) => values[property] = value;
@@ -926,7 +913,6 @@ namespace UnityEngine
         public int height { get; private set; }
         public FilterMode filterMode { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        internal byte[] pixels;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear)
         {
@@ -934,32 +920,29 @@ namespace UnityEngine
             this.height = height;
         }
 
-        internal void SetImage(int w, int h, byte[] rgba)
+        internal void SetSize(int w, int h)
         {
             width = w;
             height = h;
-            pixels = rgba;
         }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public static class ImageConversion
     {
-        /// <summary>Decodes PNG or JPG bytes into the texture; false for bytes that are no image.</summary>
+        /// <summary>Decodes PNG or JPG bytes and gives the texture their size; false for bytes that are no image.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data)
         {
             try
             {
                 var image = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
-                tex.SetImage(image.Width, image.Height, image.Data);
+                tex.SetSize(image.Width, image.Height);
                 return true;
             }
             catch (Exception)
