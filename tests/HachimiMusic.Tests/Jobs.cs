@@ -153,7 +153,7 @@ public class Jobs
         World.Reset();
         World.FirstTracks(("基米之声", "Bass \"Drop\" 基"), (Sleepy, "Tone A"));
         string bass = World.Spawn(1), high = World.Spawn(2);
-        World.Run("toggle " + bass, "toggle " + high, "grab " + bass, "wait 0.4");
+        World.Run("toggle " + bass, "toggle " + high, "grab " + bass, "wait 0.8");
         Assert.Equal(1.15f, PhysGrabber.instance.MinimumGrabDistanceOverride);
         float bassPeak = 0f, highPeak = 0f, scalePeak = 0f;
         for (int frame = 0; frame < 36; frame++)
@@ -164,7 +164,7 @@ public class Jobs
             scalePeak = Mathf.Max(scalePeak, World.Box(bass).speaker1.localScale.x);
         }
         Assert.True(bassPeak > 0.15f, "bass light peak " + bassPeak);
-        Assert.True(highPeak < 0.11f, "treble light peak " + highPeak);
+        Assert.True(highPeak < 0.1f, "treble light peak " + highPeak);
         Assert.True(scalePeak > 1.005f, "speaker scale peak " + scalePeak);
 
         World.Run("photosensitive on", "wait 0.5");
