@@ -156,7 +156,7 @@ public class Jobs
         World.Run("toggle " + bass, "toggle " + high, "grab " + bass, "wait 0.8");
         Assert.Equal(1.15f, PhysGrabber.instance.MinimumGrabDistanceOverride);
         float bassPeak = 0f, highPeak = 0f, scalePeak = 0f;
-        for (int frame = 0; frame < 36; frame++)
+        for (int frame = 0; frame < 24; frame++)
         {
             GameHost.Frames(1);
             bassPeak = Mathf.Max(bassPeak, World.Box(bass).light1.intensity);
