@@ -994,6 +994,7 @@ namespace UnityEngine
     {
         private float playTime;
         private bool playing;
+        private static double[] cos, sin;
 
         public AudioClip clip;
         public float volume = 1f;
@@ -1050,12 +1051,15 @@ namespace UnityEngine
                 windowSum += w;
                 x[i] = w * clip.MonoAt(playTime + (i - n / 2) / rate);
             }
-            var cos = new double[n];
-            var sin = new double[n];
-            for (int i = 0; i < n; i++)
+            if (cos == null || cos.Length != n)
             {
-                cos[i] = Math.Cos(2 * Math.PI * i / n);
-                sin[i] = Math.Sin(2 * Math.PI * i / n);
+                cos = new double[n];
+                sin = new double[n];
+                for (int i = 0; i < n; i++)
+                {
+                    cos[i] = Math.Cos(2 * Math.PI * i / n);
+                    sin[i] = Math.Sin(2 * Math.PI * i / n);
+                }
             }
             for (int k = 0; k < samples.Length; k++)
             {
