@@ -28,7 +28,7 @@ namespace WELVOTO.HachimiMusic.REPO
     public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also used as the Harmony instance id in Awake, so the patches from PatchAll are grouped
+        /// Also used as the Harmony instance id in Awake, so the patches applied there are grouped
         /// under this id.
         /// </summary>
         public const string PluginGuid = "welvoto.hachimimusic.repo";
