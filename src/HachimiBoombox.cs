@@ -90,6 +90,11 @@ namespace WELVOTO.HachimiMusic.REPO
         /// the clip once it is ready.
         /// </summary>
         private bool waitingForClipLoad;
+        /// <summary>
+        /// The playback time a sync asked for, kept for a clip that is still loading or a toggle
+        /// that switches on after the sync arrived; switching off clears it.
+        /// </summary>
+        private float pendingSeekTime;
 
         // 音频脉冲（低频能量）
         private float bassAverage;
@@ -236,14 +241,14 @@ namespace WELVOTO.HachimiMusic.REPO
             if (TrackLibrary.GetTrackCount(CategoryKey) == 0) return;
 
             // While streaming, the clip is polled each frame. Once it arrives it plays from the
-            // start, so a seek time passed to PlayCurrentTrack does not carry across the wait.
+            // seek time that PlayCurrentTrack kept.
             if (waitingForClipLoad)
             {
                 var t = TrackLibrary.GetTrack(CategoryKey, currentTrackIndex);
                 if (t != null && t.Clip != null)
                 {
                     waitingForClipLoad = false;
-                    PlayClip(t);
+                    PlayClip(t, pendingSeekTime);
                 }
                 return;
             }
@@ -376,7 +381,7 @@ namespace WELVOTO.HachimiMusic.REPO
                 if (SemiFunc.IsMasterClientOrSingleplayer())
                     RequestSetTrack(currentTrackIndex);   // 复用当前曲目并广播
                 else
-                    PlayCurrentTrack();
+                    PlayCurrentTrack(pendingSeekTime);
             }
             else
             {
@@ -384,6 +389,7 @@ namespace WELVOTO.HachimiMusic.REPO
                 // its own.
                 isPlaying = false;
                 waitingForClipLoad = false;
+                pendingSeekTime = 0f;
                 if (audioSource != null) audioSource.Stop();
             }
         }
@@ -471,15 +477,18 @@ namespace WELVOTO.HachimiMusic.REPO
         }
 
         /// <summary>
-        /// EnsureSeed runs before the index is wrapped and its track looked up. A client that is
-        /// not playing only records the index and volume.
+        /// EnsureSeed runs before the index is wrapped and its track looked up. A toggle already on
+        /// at wake never flips, so it counts as playing here. A client that is not playing only
+        /// records the index, volume and playback time.
         /// </summary>
         void ApplyTrack(int trackIndex, int seed, float playbackTime, float volume)
         {
             boomboxVolume = Mathf.Clamp(volume, 0f, 2f);
             TrackLibrary.EnsureSeed(seed);
             currentTrackIndex = TrackLibrary.WrapIndex(CategoryKey, trackIndex);
+            if (itemToggle != null && itemToggle.toggleState) isPlaying = true;
             if (isPlaying) PlayCurrentTrack(playbackTime);
+            else pendingSeekTime = playbackTime;
         }
 
         void PlayCurrentTrack(float seekTime = 0f)
@@ -489,6 +498,7 @@ namespace WELVOTO.HachimiMusic.REPO
             if (entry.Clip == null)
             {
                 waitingForClipLoad = true;
+                pendingSeekTime = seekTime;
                 // Playback is left to the waiting branch in UpdateAudioPlayback once the clip
                 // exists.
                 TrackLibrary.RequestStreamClip(entry);   // 异步流式读取,读完回到 waitingForClipLoad 分支播放

@@ -207,6 +207,24 @@ public class Jobs
         Assert.Equal(TrackLibrary.CurrentSeed.ToString(), sent);
         World.Run("event WELVOTO_HachimiMusic_Seed 42");
         Assert.Equal(42, TrackLibrary.CurrentSeed);
+
+        // A joiner's copy of a playing boombox wakes with its toggle on and its clip not loaded;
+        // then the host's sync arrives with the position.
+        World.FirstTracks((Sleepy, "Tone A"));
+        World.Run("master off", "toggle " + id);
+        TrackLibrary.GetTrack(Sleepy, 0).Clip = null;
+        HachimiBoombox joined = Object.Instantiate(World.Box(id), Vector3.zero, Quaternion.identity);
+        joined.photonView.RPC("RPC_SyncTrack", Photon.Pun.RpcTarget.All, 0, TrackLibrary.CurrentSeed, 1f, 1.9f);
+        World.Run("wait 0.1");
+        AudioSource joinedAudio = Object.FindObjectsOfType<AudioSource>().Single(s => s.gameObject.name == "HachimiAudioHost_" + joined.GetInstanceID());
+        Assert.True(joinedAudio.isPlaying);
+        Assert.InRange(joinedAudio.time, 1f, 1.15f);
+
+        // A client's boombox that is off gets the sync, then sees its toggle switch on.
+        World.Run("toggle " + id);
+        World.Box(id).photonView.RPC("RPC_SyncTrack", Photon.Pun.RpcTarget.All, 0, TrackLibrary.CurrentSeed, 1f, 1.9f);
+        World.Run("toggle " + id);
+        Assert.InRange(World.Audio(id).time, 1f, 1.1f);
     }
 
     [Fact]
