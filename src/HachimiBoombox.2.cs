@@ -35,6 +35,8 @@ namespace WELVOTO.HachimiMusic.REPO
 
         private float trackStartTime;
         private bool waitingForClipLoad;
+        // playback time a sync asked for, kept while the clip loads or until the toggle switches on
+        private float pendingSeekTime;
         private Vector3 speaker1BaseScale = Vector3.one;
         private Vector3 speaker2BaseScale = Vector3.one;
 
@@ -96,6 +98,8 @@ namespace WELVOTO.HachimiMusic.REPO
         private void OnDestroy()
         {
             ActiveBoomboxes.Remove(this);
+            if (speaker1Mat != null) Destroy(speaker1Mat);
+            if (speaker2Mat != null) Destroy(speaker2Mat);
             if (audioHost != null)
             {
                 Destroy(audioHost);
@@ -159,7 +163,7 @@ namespace WELVOTO.HachimiMusic.REPO
                 if (t != null && t.Clip != null)
                 {
                     waitingForClipLoad = false;
-                    PlayClip(t);
+                    PlayClip(t, pendingSeekTime);
                 }
                 return;
             }
@@ -277,13 +281,14 @@ namespace WELVOTO.HachimiMusic.REPO
                 }
                 else
                 {
-                    PlayCurrentTrack(IsLocalRelevant());
+                    PlayCurrentTrack(IsLocalRelevant(), pendingSeekTime);
                 }
             }
             else
             {
                 isPlaying = false;
                 waitingForClipLoad = false;
+                pendingSeekTime = 0f;
                 if (audioSource != null) audioSource.Stop();
             }
         }
@@ -375,9 +380,15 @@ namespace WELVOTO.HachimiMusic.REPO
             TrackLibrary.EnsureSeed(seed);
 
             currentTrackIndex = TrackLibrary.WrapIndex(trackIndex);
+            // a toggle already on at wake never flips, so it counts as playing here
+            if (itemToggle != null && itemToggle.toggleState) isPlaying = true;
             if (isPlaying)
             {
                 PlayCurrentTrack(IsLocalRelevant(), playbackTime);
+            }
+            else
+            {
+                pendingSeekTime = playbackTime;
             }
         }
 
@@ -390,6 +401,7 @@ namespace WELVOTO.HachimiMusic.REPO
             {
                 // Clip is still loading (or failed); try again next Update
                 waitingForClipLoad = true;
+                pendingSeekTime = seekTime;
                 return;
             }
 
