@@ -216,7 +216,7 @@ public class Jobs
         HachimiBoombox joined = Object.Instantiate(World.Box(id), Vector3.zero, Quaternion.identity);
         joined.photonView.RPC("RPC_SyncTrack", Photon.Pun.RpcTarget.All, 0, TrackLibrary.CurrentSeed, 1f, 1.9f);
         World.Run("wait 0.1");
-        AudioSource joinedAudio = Object.FindObjectsOfType<AudioSource>().Single(s => s.gameObject.name == "HachimiAudioHost_" + joined.GetInstanceID());
+        AudioSource joinedAudio = World.Audio(joined);
         Assert.True(joinedAudio.isPlaying);
         Assert.InRange(joinedAudio.time, 1f, 1.15f);
 

@@ -63,8 +63,10 @@ internal static class World
 
     public static HachimiBoombox Box(string id) => Host.ItemById(id).GetComponent<HachimiBoombox>();
 
-    public static AudioSource Audio(string id) =>
-        UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.gameObject.name == "HachimiAudioHost_" + Box(id).GetInstanceID());
+    public static AudioSource Audio(string id) => Audio(Box(id));
+
+    public static AudioSource Audio(HachimiBoombox box) =>
+        UnityEngine.Object.FindObjectsOfType<AudioSource>().Single(s => s.gameObject.name == "HachimiAudioHost_" + box.GetInstanceID());
 
     /// <summary>Sends, as the host would, a seed that puts these tracks first in their categories.</summary>
     public static void FirstTracks(params (string Category, string Title)[] firsts)
