@@ -60,49 +60,47 @@ public static class BoomboxHud
     /// </summary>
     public static void UpdateHud()
     {
-        if ((Object)EnergyUI.instance == (Object)null)
+        if (EnergyUI.instance == null)
         {
             return;
         }
         EnsureTexts();
-        if ((Object)songText == (Object)null || (Object)lyricText == (Object)null || (Object)volumeText == (Object)null)
+        if (songText == null || lyricText == null || volumeText == null)
         {
             return;
         }
         UpdatePositions();
         HachimiBoombox boombox = FindLocalRelevantBoombox();
-        if ((Object)boombox != (Object)null)
+        if (boombox != null)
         {
             // A box that is playing and has a title shows the track name, plus the lyric when one
             // exists. Any other relevant box shows its display name in its accent color.
             if (boombox.IsPlaying && !string.IsNullOrEmpty(boombox.CurrentTrackTitle))
             {
-                ((Component)songText).gameObject.SetActive(true);
-                ((Graphic)songText).color = new Color(1f, 0.92f, 0.45f, 1f);
+                songText.gameObject.SetActive(true);
+                songText.color = new Color(1f, 0.92f, 0.45f, 1f);
                 songText.text = "正在播放: " + boombox.CurrentTrackTitle;
-                // The out variable lyricText shadows the static field, which is why the field is
-                // qualified with BoomboxHud below.
-                if (boombox.TryGetCurrentLyric(out var lyricText, out var lyricProgress))
+                if (boombox.TryGetCurrentLyric(out var lyric, out var lyricProgress))
                 {
-                    ((Component)BoomboxHud.lyricText).gameObject.SetActive(true);
-                    BoomboxHud.lyricText.text = lyricText;
+                    lyricText.gameObject.SetActive(true);
+                    lyricText.text = lyric;
                     // Only these two category keys get the progress sweep. Other boxes show the
                     // plain lyric with the mask hidden.
                     bool useProgressHighlight = boombox.CategoryKey == "困の音箱" || boombox.CategoryKey == "infinity音箱";
-                    if ((Object)lyricMaskRect != (Object)null && (Object)lyricHighlightText != (Object)null)
+                    if (lyricMaskRect != null && lyricHighlightText != null)
                     {
                         if (useProgressHighlight)
                         {
-                            ((Component)lyricMaskRect).gameObject.SetActive(true);
-                            ((Graphic)lyricHighlightText).color = ((boombox.CategoryKey == "infinity音箱") ? InfinityAquaColor : SleepyLavenderColor);
-                            lyricHighlightText.text = lyricText;
-                            if (cachedLyricForWidth != lyricText)
+                            lyricMaskRect.gameObject.SetActive(true);
+                            lyricHighlightText.color = boombox.CategoryKey == "infinity音箱" ? InfinityAquaColor : SleepyLavenderColor;
+                            lyricHighlightText.text = lyric;
+                            if (cachedLyricForWidth != lyric)
                             {
-                                cachedLyricForWidth = lyricText;
+                                cachedLyricForWidth = lyric;
                                 // Measured with the base lyric's font settings, plus two units, so
                                 // that at progress 1 the mask spans the whole line. Max keeps the
                                 // width from going negative.
-                                cachedLyricWidth = Mathf.Max(0f, ((TMP_Text)BoomboxHud.lyricText).GetPreferredValues(lyricText).x + 2f);
+                                cachedLyricWidth = Mathf.Max(0f, lyricText.GetPreferredValues(lyric).x + 2f);
                             }
                             // For example, a cached width of 200 and a progress of 0.25 give a
                             // 50-wide mask, revealing the left quarter of the highlight copy.
@@ -114,43 +112,43 @@ public static class BoomboxHud
                         }
                         else
                         {
-                            ((Component)lyricMaskRect).gameObject.SetActive(false);
+                            lyricMaskRect.gameObject.SetActive(false);
                         }
                     }
                 }
                 else
                 {
-                    ((Component)BoomboxHud.lyricText).gameObject.SetActive(false);
-                    if ((Object)lyricMaskRect != (Object)null)
+                    lyricText.gameObject.SetActive(false);
+                    if (lyricMaskRect != null)
                     {
-                        ((Component)lyricMaskRect).gameObject.SetActive(false);
+                        lyricMaskRect.gameObject.SetActive(false);
                     }
                 }
             }
             else
             {
-                ((Component)songText).gameObject.SetActive(true);
-                ((Graphic)songText).color = boombox.AccentColor;
+                songText.gameObject.SetActive(true);
+                songText.color = boombox.AccentColor;
                 // The mask is a child of the lyric line, so deactivating the lyric line below
                 // hides the sweep as well.
                 songText.text = "音响: " + boombox.DisplayName;
-                ((Component)lyricText).gameObject.SetActive(false);
+                lyricText.gameObject.SetActive(false);
             }
         }
         else
         {
-            ((Component)songText).gameObject.SetActive(false);
-            ((Component)lyricText).gameObject.SetActive(false);
+            songText.gameObject.SetActive(false);
+            lyricText.gameObject.SetActive(false);
         }
         // The message is kept after it expires but is hidden once unscaledTime passes volumeUntil.
         if (!string.IsNullOrEmpty(volumeMessage) && Time.unscaledTime <= volumeUntil)
         {
-            ((Component)volumeText).gameObject.SetActive(true);
+            volumeText.gameObject.SetActive(true);
             volumeText.text = volumeMessage;
         }
         else
         {
-            ((Component)volumeText).gameObject.SetActive(false);
+            volumeText.gameObject.SetActive(false);
         }
     }
 
@@ -163,7 +161,7 @@ public static class BoomboxHud
         // A playing boombox takes priority
         foreach (HachimiBoombox current in HachimiBoombox.ActiveBoomboxes)
         {
-            if ((Object)current != (Object)null && current.IsPlaying && current.IsLocalRelevant())
+            if (current != null && current.IsPlaying && current.IsLocalRelevant())
             {
                 return current;
             }
@@ -171,7 +169,7 @@ public static class BoomboxHud
         // Then any locally relevant boombox
         foreach (HachimiBoombox current in HachimiBoombox.ActiveBoomboxes)
         {
-            if ((Object)current != (Object)null && current.IsLocalRelevant())
+            if (current != null && current.IsLocalRelevant())
             {
                 return current;
             }
@@ -181,20 +179,20 @@ public static class BoomboxHud
 
     private static void EnsureTexts()
     {
-        Transform parent = ((Component)EnergyUI.instance).transform.parent;
-        if ((Object)parent == (Object)null)
+        Transform parent = EnergyUI.instance.transform.parent;
+        if (parent == null)
         {
             return;
         }
         // Lines are rebuilt when any of them was destroyed or the energy UI moved to a new parent.
-        if ((Object)songText != (Object)null && (Object)lyricText != (Object)null && (Object)volumeText != (Object)null && (Object)lastEnergyParent == (Object)parent)
+        if (songText != null && lyricText != null && volumeText != null && lastEnergyParent == parent)
         {
             return;
         }
         lastEnergyParent = parent;
         // The energy text serves as the template for font, material and anchors.
-        TextMeshProUGUI template = ((Component)EnergyUI.instance).GetComponent<TextMeshProUGUI>();
-        if ((Object)template == (Object)null)
+        TextMeshProUGUI template = EnergyUI.instance.GetComponent<TextMeshProUGUI>();
+        if (template == null)
         {
             return;
         }
@@ -215,7 +213,7 @@ public static class BoomboxHud
     private static void CreateLyricHighlightOverlay(TextMeshProUGUI baseLyric, TextMeshProUGUI template, float fontSize)
     {
         GameObject maskObject = new GameObject("HachimiLyricMask", typeof(RectTransform), typeof(RectMask2D));
-        maskObject.transform.SetParent(((TMP_Text)baseLyric).rectTransform, false);
+        maskObject.transform.SetParent(baseLyric.rectTransform, false);
         lyricMaskRect = maskObject.GetComponent<RectTransform>();
         lyricMaskRect.anchorMin = new Vector2(0f, 1f);
         lyricMaskRect.anchorMax = new Vector2(0f, 1f);
@@ -223,28 +221,28 @@ public static class BoomboxHud
         lyricMaskRect.anchoredPosition = Vector2.zero;
         // A zero width reveals none of the highlight.
         lyricMaskRect.sizeDelta = new Vector2(0f, 64f);
-        ((Transform)lyricMaskRect).localScale = Vector3.one;
+        lyricMaskRect.localScale = Vector3.one;
 
         GameObject highlightObject = new GameObject("HachimiLyricHighlight", typeof(RectTransform));
-        highlightObject.transform.SetParent((Transform)lyricMaskRect, false);
+        highlightObject.transform.SetParent(lyricMaskRect, false);
         lyricHighlightText = highlightObject.AddComponent<TextMeshProUGUI>();
-        ((TMP_Text)lyricHighlightText).font = ((TMP_Text)template).font;
-        ((TMP_Text)lyricHighlightText).fontSharedMaterial = ((TMP_Text)template).fontSharedMaterial;
-        ((TMP_Text)lyricHighlightText).fontSize = fontSize;
-        ((TMP_Text)lyricHighlightText).fontStyle = FontStyles.Bold;
-        ((Graphic)lyricHighlightText).color = SleepyLavenderColor;
-        ((TMP_Text)lyricHighlightText).alignment = TextAlignmentOptions.TopLeft;
-        ((TMP_Text)lyricHighlightText).textWrappingMode = TextWrappingModes.NoWrap;
-        ((TMP_Text)lyricHighlightText).overflowMode = TextOverflowModes.Overflow;
-        ((Graphic)lyricHighlightText).raycastTarget = false;
-        RectTransform rectTransform = ((TMP_Text)lyricHighlightText).rectTransform;
+        lyricHighlightText.font = template.font;
+        lyricHighlightText.fontSharedMaterial = template.fontSharedMaterial;
+        lyricHighlightText.fontSize = fontSize;
+        lyricHighlightText.fontStyle = FontStyles.Bold;
+        lyricHighlightText.color = SleepyLavenderColor;
+        lyricHighlightText.alignment = TextAlignmentOptions.TopLeft;
+        lyricHighlightText.textWrappingMode = TextWrappingModes.NoWrap;
+        lyricHighlightText.overflowMode = TextOverflowModes.Overflow;
+        lyricHighlightText.raycastTarget = false;
+        RectTransform rectTransform = lyricHighlightText.rectTransform;
         rectTransform.anchorMin = new Vector2(0f, 1f);
         rectTransform.anchorMax = new Vector2(0f, 1f);
         rectTransform.pivot = new Vector2(0f, 1f);
         rectTransform.anchoredPosition = Vector2.zero;
         // Uses the same 560 width as the lines from CreateHudLine. No wrapping applies either way.
         rectTransform.sizeDelta = new Vector2(560f, 64f);
-        ((Transform)rectTransform).localScale = Vector3.one;
+        rectTransform.localScale = Vector3.one;
         maskObject.SetActive(false);
     }
 
@@ -254,18 +252,18 @@ public static class BoomboxHud
     /// </summary>
     private static void UpdatePositions()
     {
-        if ((Object)songText == (Object)null || (Object)lyricText == (Object)null || (Object)volumeText == (Object)null || (Object)EnergyUI.instance == (Object)null)
+        if (songText == null || lyricText == null || volumeText == null || EnergyUI.instance == null)
         {
             return;
         }
-        TextMeshProUGUI energyText = ((Component)EnergyUI.instance).GetComponent<TextMeshProUGUI>();
-        Canvas rootCanvas = ((Component)EnergyUI.instance).GetComponentInParent<Canvas>()?.rootCanvas;
-        if ((Object)energyText == (Object)null || (Object)rootCanvas == (Object)null)
+        TextMeshProUGUI energyText = EnergyUI.instance.GetComponent<TextMeshProUGUI>();
+        Canvas rootCanvas = EnergyUI.instance.GetComponentInParent<Canvas>()?.rootCanvas;
+        if (energyText == null || rootCanvas == null)
         {
             return;
         }
-        RectTransform canvasRect = ((Component)rootCanvas).GetComponent<RectTransform>();
-        if ((Object)canvasRect == (Object)null)
+        RectTransform canvasRect = rootCanvas.GetComponent<RectTransform>();
+        if (canvasRect == null)
         {
             return;
         }
@@ -278,19 +276,19 @@ public static class BoomboxHud
         // Keeps the lines at least 1.5% of the canvas width away from its left edge.
         float minLeft = canvasLeft + canvasWidth * 0.015f;
         Vector3[] energyCorners = new Vector3[4];
-        ((TMP_Text)energyText).rectTransform.GetWorldCorners(energyCorners);
+        energyText.rectTransform.GetWorldCorners(energyCorners);
         float energyLeft = energyCorners[0].x;
         float energyBottom = energyCorners[0].y;
         float energyHeight = energyCorners[1].y - energyCorners[0].y;
-        float energyZ = ((TMP_Text)energyText).transform.position.z;
+        float energyZ = energyText.transform.position.z;
         // For example, with energyLeft 100 and a height of 40, the left edge is 58. On a canvas
         // starting at 0 and 1920 wide, minLeft is 28.8, so 58 is used.
         float left = Mathf.Max(minLeft, energyLeft - energyHeight * 1.05f);
-        ((Transform)((TMP_Text)songText).rectTransform).position = new Vector3(left, energyBottom - energyHeight * 0.06f, energyZ);
-        ((Transform)((TMP_Text)lyricText).rectTransform).position = new Vector3(left, energyBottom - energyHeight * 0.6f, energyZ);
+        songText.rectTransform.position = new Vector3(left, energyBottom - energyHeight * 0.06f, energyZ);
+        lyricText.rectTransform.position = new Vector3(left, energyBottom - energyHeight * 0.6f, energyZ);
         // When the lyric line is visible, the volume line sits lower to stay clear of it.
-        float volumeOffset = (((Component)lyricText).gameObject.activeSelf ? 1.14f : 0.62f);
-        ((Transform)((TMP_Text)volumeText).rectTransform).position = new Vector3(left, energyBottom - energyHeight * volumeOffset, energyZ);
+        float volumeOffset = lyricText.gameObject.activeSelf ? 1.14f : 0.62f;
+        volumeText.rectTransform.position = new Vector3(left, energyBottom - energyHeight * volumeOffset, energyZ);
     }
 
     /// <summary>
@@ -302,21 +300,21 @@ public static class BoomboxHud
         GameObject lineObject = new GameObject(name, typeof(RectTransform));
         lineObject.transform.SetParent(parent, false);
         TextMeshProUGUI lineText = lineObject.AddComponent<TextMeshProUGUI>();
-        ((TMP_Text)lineText).font = ((TMP_Text)template).font;
-        ((TMP_Text)lineText).fontSharedMaterial = ((TMP_Text)template).fontSharedMaterial;
-        ((TMP_Text)lineText).fontSize = fontSize;
-        ((TMP_Text)lineText).fontStyle = FontStyles.Bold;
-        ((Graphic)lineText).color = color;
-        ((TMP_Text)lineText).alignment = TextAlignmentOptions.TopLeft;
-        ((TMP_Text)lineText).textWrappingMode = TextWrappingModes.NoWrap;
-        ((TMP_Text)lineText).overflowMode = TextOverflowModes.Overflow;
-        ((Graphic)lineText).raycastTarget = false;
-        RectTransform rectTransform = ((TMP_Text)lineText).rectTransform;
+        lineText.font = template.font;
+        lineText.fontSharedMaterial = template.fontSharedMaterial;
+        lineText.fontSize = fontSize;
+        lineText.fontStyle = FontStyles.Bold;
+        lineText.color = color;
+        lineText.alignment = TextAlignmentOptions.TopLeft;
+        lineText.textWrappingMode = TextWrappingModes.NoWrap;
+        lineText.overflowMode = TextOverflowModes.Overflow;
+        lineText.raycastTarget = false;
+        RectTransform rectTransform = lineText.rectTransform;
         rectTransform.pivot = new Vector2(0f, 1f);
-        rectTransform.anchorMin = ((TMP_Text)template).rectTransform.anchorMin;
-        rectTransform.anchorMax = ((TMP_Text)template).rectTransform.anchorMax;
+        rectTransform.anchorMin = template.rectTransform.anchorMin;
+        rectTransform.anchorMax = template.rectTransform.anchorMax;
         rectTransform.sizeDelta = new Vector2(560f, 36f);
-        ((Transform)rectTransform).localScale = Vector3.one;
+        rectTransform.localScale = Vector3.one;
         // Starts hidden until UpdateHud has content for it.
         lineObject.SetActive(false);
         return lineText;
