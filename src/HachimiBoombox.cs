@@ -158,9 +158,8 @@ namespace WELVOTO.HachimiMusic.REPO
         void CreateAudioHost()
         {
             // The instance ID keeps the hosts of several boomboxes apart by name.
-            var host = new GameObject($"HachimiAudioHost_{GetInstanceID()}");
-            audioHost = host;
-            audioSource = host.AddComponent<UnityEngine.AudioSource>();
+            audioHost = new GameObject($"HachimiAudioHost_{GetInstanceID()}");
+            audioSource = audioHost.AddComponent<AudioSource>();
             audioSource.playOnAwake = false;
             audioSource.loop = false;
             // Fully 3D with linear rolloff: full volume within 2.5 units, silent at 24. Doppler is
@@ -180,7 +179,7 @@ namespace WELVOTO.HachimiMusic.REPO
         /// The audio host is not a child of this object, so it has to be destroyed here together
         /// with the material copies.
         /// </summary>
-        new void OnDestroy()
+        void OnDestroy()
         {
             ActiveBoomboxes.Remove(this);
             foreach (var m in shellMaterials) if (m != null) Destroy(m);
