@@ -144,8 +144,8 @@ namespace WELVOTO.HachimiMusic.REPO
             ItemAttributes attrs = itemObj.GetComponent<ItemAttributes>();
             // Only a non-null result counts as success. The item is then also added to the game's
             // dictionary under its asset name, unless that key already exists.
-            object registered = Items.RegisterItem(attrs);
-            if (registered != null)
+            PrefabRef registeredPrefab = Items.RegisterItem(attrs);
+            if (registeredPrefab != null)
             {
                 RegisteredItems.Add(attrs.item);
                 if (!StatsManager.instance.itemDictionary.ContainsKey(attrs.item.name))
@@ -476,9 +476,9 @@ namespace WELVOTO.HachimiMusic.REPO
             Texture2D cyl1Tex = LoadEmbeddedTexture(info.TexturePrefix + "_cyl1.png", true);
             Texture2D cyl2Tex = LoadEmbeddedTexture(info.TexturePrefix + "_cyl2.png", true);
 
-            Shader heavyForLite = Shader.Find("Standard");
-            if (heavyForLite != null && heavyForLite.isSupported)
-                baseShader = heavyForLite;
+            Shader standardShader = Shader.Find("Standard");
+            if (standardShader != null && standardShader.isSupported)
+                baseShader = standardShader;
 
             Material[] mats = new Material[]
             {
@@ -765,11 +765,11 @@ namespace WELVOTO.HachimiMusic.REPO
         {
             try
             {
-                var bombboxes = Resources.LoadAll<GameObject>("Valuables");
-                foreach (var bombboxObj in bombboxes)
+                var valuablePrefabs = Resources.LoadAll<GameObject>("Valuables");
+                foreach (var valuablePrefab in valuablePrefabs)
                 {
-                    if (bombboxObj == null) continue;
-                    var boombox = bombboxObj.GetComponentInChildren<ValuableBoombox>(true);
+                    if (valuablePrefab == null) continue;
+                    var boombox = valuablePrefab.GetComponentInChildren<ValuableBoombox>(true);
                     if (boombox != null) return boombox;
                 }
             }
