@@ -249,18 +249,18 @@ namespace WELVOTO.HachimiMusic.REPO
             /// The spawn record type and its fields are private to the game, so they are found by
             /// reflection; any null here makes Prefix return without spawning.
             /// </summary>
-            private static readonly System.Reflection.MethodInfo ItemSpawnApplyMethod = AccessTools.Method(typeof(PunManager), "ItemSpawnApply");
-            private static readonly Type ItemSpawnType = typeof(PunManager).GetNestedType("ItemSpawn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-            private static readonly System.Reflection.FieldInfo SpawnPrefabField = AccessTools.Field(ItemSpawnType, "prefab");
-            private static readonly System.Reflection.FieldInfo SpawnPosField = AccessTools.Field(ItemSpawnType, "position");
-            private static readonly System.Reflection.FieldInfo SpawnRotField = AccessTools.Field(ItemSpawnType, "rotation");
+            private static readonly MethodInfo ItemSpawnApplyMethod = AccessTools.Method(typeof(PunManager), "ItemSpawnApply");
+            private static readonly Type ItemSpawnType = typeof(PunManager).GetNestedType("ItemSpawn", BindingFlags.NonPublic | BindingFlags.Public);
+            private static readonly FieldInfo SpawnPrefabField = AccessTools.Field(ItemSpawnType, "prefab");
+            private static readonly FieldInfo SpawnPosField = AccessTools.Field(ItemSpawnType, "position");
+            private static readonly FieldInfo SpawnRotField = AccessTools.Field(ItemSpawnType, "rotation");
 
             [HarmonyTargetMethod]
-            private static System.Reflection.MethodBase TargetMethod()
+            private static MethodBase TargetMethod()
             {
                 // Picks the ShopPopulateItemVolumes overload with one instance parameter, the list
                 // of pending spawns passed to Prefix.
-                foreach (System.Reflection.MethodInfo m in typeof(PunManager).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                foreach (MethodInfo m in typeof(PunManager).GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance))
                 {
                     if (m.Name == "ShopPopulateItemVolumes" && m.GetParameters().Length == 1)
                     {
